@@ -92,8 +92,8 @@ static int first(int block) { return block < 128 ? block / 4 * 4 : block / 16 * 
 /* Storage commands of the reader: FF CA uid, FF B0 read, FF D6 update, FF 82 load key, FF 86 authenticate, FF 00 direct. */
 static uint32_t storage(const uint8_t *in, uint32_t count, uint8_t *out)
 {
-    static const uint8_t version[3][11] = { { 0xD5, 0x43, 0, 0, 4, 4, 2, 1, 0, 0x0F, 3 }, { 0xD5, 0x43, 0, 0, 4, 4, 2, 1, 0, 0x11, 3 }, { 0xD5, 0x43, 0, 0, 4, 4, 2, 1, 0, 0x13, 3 } };
-    uint8_t uid[7] = { 0x04, 0x71, 0x34, 0x2A, 0x5B, 0x1C, 0x80 }, block[16];
+    uint8_t uid[7] = { 0x04, 0x71, 0x34, 0x2A, 0x5B, 0x1C, 0x80 }, block[16],
+        version[11] = { 0xD5, 0x43, 0, 0, 4, 4, 2, 1, 0, length == 180 ? 0x0F : length == 540 ? 0x11 : 0x13, 3 };
     int page = in[3], size = kind == TYPE2 ? 4 : 16, at = page * size, trailer = first(page) + (page < 128 ? 3 : 15);
     if (in[1] == 0xCA)
     {
@@ -103,7 +103,7 @@ static uint32_t storage(const uint8_t *in, uint32_t count, uint8_t *out)
     }
     if (in[1] == 0x82 && count == 11) { memcpy(key, in + 5, 6); return reply(out, 0, 0, 0x9000); }
     if (in[1] == 0x00 && count == 8 && in[5] == 0xD4 && in[6] == 0x42 && in[7] == 0x60 && kind == TYPE2)
-        return reply(out, version[length == 180 ? 0 : length == 540 ? 1 : 2], 11, 0x9000);
+        return reply(out, version, 11, 0x9000);
     if (kind == TYPE4) return reply(out, 0, 0, 0x6A81);
     if (in[1] == 0x86 && count == 10 && kind == CLASSIC)
     {
