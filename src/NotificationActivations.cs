@@ -17,12 +17,8 @@ internal sealed class NotificationActivations(string path)
     private Dictionary<string, NotificationActivation> Load() =>
         File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, NotificationActivation>>(File.ReadAllText(path)) ?? [] : [];
 
-    private void Save(Dictionary<string, NotificationActivation> entries)
-    {
-        var temporary = path + "." + Guid.NewGuid() + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(entries.Where(e => e.Value.Expires > DateTimeOffset.UtcNow).ToDictionary()));
-        File.Move(temporary, path, true);
-    }
+    private void Save(Dictionary<string, NotificationActivation> entries) =>
+        Program.WriteFile(path, JsonSerializer.Serialize(entries.Where(e => e.Value.Expires > DateTimeOffset.UtcNow).ToDictionary()));
 
     internal string Add(int id, string action, JsonElement extra, DateTimeOffset expires)
     {

@@ -59,9 +59,10 @@ static class Program
         }
     }
 
-    internal static void WriteData(string name, string value)
+    internal static void WriteData(string name, string value) => WriteFile(DataFile(name), value);
+
+    internal static void WriteFile(string destination, string value)
     {
-        var destination = DataFile(name);
         var temporary = destination + "." + Guid.NewGuid() + ".tmp";
         File.WriteAllText(temporary, value);
         File.Move(temporary, destination, true);
