@@ -79,7 +79,7 @@ internal static class ClassicTag
             // Entry i sits in bytes 2+2i and 3+2i and maps to startSector+i, so the first
             // directory covers sectors 1-15 and the 4K one covers sectors 17-39.
             for (var block = 0; block < count; block++)
-                if (directory[2 + 2 * block] is 0xE1 && directory[3 + 2 * block] is 3) sectors.Add(startSector + block);
+                if (directory[2 + 2 * block] is 3 && directory[3 + 2 * block] is 0xE1) sectors.Add(startSector + block);
         }
 
         Directory(0, 1, 2, 1, 15);

@@ -48,7 +48,7 @@ internal static class NotificationService
         var id = item.GetProperty("id").GetInt32();
         var key = id.ToString(CultureInfo.InvariantCulture);
         var schedule = item.TryGetProperty("schedule", out var s) && s.TryGetProperty("at", out var a) ? a.GetDateTimeOffset() : (DateTimeOffset?)null;
-        if (schedule is not null && schedule <= DateTimeOffset.Now) continue;
+        if (schedule is not null && schedule <= DateTimeOffset.Now) { if (existing.TryGetValue(key, out var old)) notifier.RemoveFromSchedule(old); continue; }
         var extra = item.GetProperty("extra");
         var route = extra.GetProperty("path").GetString() ?? "/reminders";
         if (!route.StartsWith('/') || route.StartsWith("//") || route.Length > 4096)

@@ -64,6 +64,9 @@ public class HostJobTests
         app.Result("notifications.schedule", new { notifications = new[] { new { id = 2, title = "t", body = "b", schedule = new { at = DateTimeOffset.UtcNow.AddMinutes(-1) }, extra = new { path = "/reminders" } } } });
         Assert.Empty(app.Result("notifications.getPending").GetProperty("notifications").EnumerateArray());
         Assert.False(File.Exists(app.Data("toasts-shown.json")));
+        app.Result("notifications.schedule", new { notifications = new[] { new { id = 2, title = "t", body = "b", schedule = new { at = DateTimeOffset.UtcNow.AddDays(1) }, extra = new { path = "/reminders" } } } });
+        app.Result("notifications.schedule", new { notifications = new[] { new { id = 2, title = "t", body = "b", schedule = new { at = DateTimeOffset.UtcNow.AddMinutes(-1) }, extra = new { path = "/reminders" } } } });
+        Assert.Empty(app.Result("notifications.getPending").GetProperty("notifications").EnumerateArray());
     }
 
     [Fact]

@@ -34,7 +34,7 @@ public class NfcTests
         void Directory(int at, int entries)
         {
             tag[at + 1] = 1;
-            for (var entry = 0; entry < entries; entry++) { tag[at + 2 + 2 * entry] = 0xE1; tag[at + 3 + 2 * entry] = 3; }
+            for (var entry = 0; entry < entries; entry++) { tag[at + 2 + 2 * entry] = 3; tag[at + 3 + 2 * entry] = 0xE1; }
             tag[at] = ClassicTag.MadCrc(tag[(at + 1)..(at + (entries > 15 ? 48 : 32))]);
         }
         Directory(16, 15);
