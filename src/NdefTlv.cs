@@ -18,8 +18,7 @@ internal static class NdefMessage
         var payload = Encoding.UTF8.GetBytes(uri[(abbreviated ? 12 : 8)..]);
         if (payload.Length > 4096) throw new NfcException("TAG_TOO_SMALL");
         var length = payload.Length + 1;
-        var record = (length <= 255 ? new[] { (byte)0xD1, (byte)1, (byte)length } : new[] { (byte)0xC1, (byte)1, (byte)0, (byte)0, (byte)(length >> 8), (byte)length }).Concat(new[] { (byte)'U', (byte)(abbreviated ? 2 : 4) }).Concat(payload).ToArray();
-        return record;
+        return (length <= 255 ? new byte[] { 0xD1, 1, (byte)length } : new byte[] { 0xC1, 1, 0, 0, (byte)(length >> 8), (byte)length }).Concat(new[] { (byte)'U', (byte)(abbreviated ? 2 : 4) }).Concat(payload).ToArray();
     }
 
     internal static void Validate(byte[] bytes)
@@ -37,10 +36,10 @@ internal static class NdefMessage
             // are refused, and nothing may follow a record that has the end bit.
             if ((flags & 0x80) != 0 != first || (flags & 0x20) != 0 || (flags & 7) is 6 or 7) Bad();
             first = false;
-            var long_ = (flags & 0x10) != 0 ? 1 : 4;
-            if (offset + long_ > bytes.Length) Bad();
+            var lengthBytes = (flags & 0x10) != 0 ? 1 : 4;
+            if (offset + lengthBytes > bytes.Length) Bad();
             long payload = 0;
-            for (var index = 0; index < long_; index++) payload = payload * 256 + bytes[offset++];
+            for (var index = 0; index < lengthBytes; index++) payload = payload * 256 + bytes[offset++];
             var id = 0;
             if ((flags & 8) != 0)
             {
