@@ -55,9 +55,8 @@ internal static class ClassicTag
 
     internal static TagSnapshot Inspect(StorageAdapter adapter, bool fourK, Action check)
     {
-        void Check() { check(); }
-        byte[] Read(int block) { Check(); return adapter.Read(block, 16); }
-        void Auth(int sector, byte[] key) { Check(); adapter.Authenticate(FirstBlock(sector), key); }
+        byte[] Read(int block) { check(); return adapter.Read(block, 16); }
+        void Auth(int sector, byte[] key) { check(); adapter.Authenticate(FirstBlock(sector), key); }
         var metadata = new List<byte>();
         var sectors = new List<int>();
 
@@ -65,21 +64,21 @@ internal static class ClassicTag
         {
             Auth(sector, MadKey);
             var trailer = Read(FirstBlock(sector) + 3);
-            var acc = Access(trailer);
+            var conditions = Access(trailer);
             var gpb = trailer[9];
             if (sector == 0 && (gpb & 0x80) == 0) throw new NfcException("NDEF_ABSENT");
             // Sector 0's byte 9 must have bit 7 set, low two bits equal to 1 on 1K or 2 on 4K, and
             // bits 2-5 clear.
             if (sector == 0 && ((gpb & 3) != (fourK ? 2 : 1) || (gpb & 0x3C) != 0)) throw new NfcException("TAG_UNSUPPORTED");
-            var sectorMayRead = acc[3] is 0x03 or 0x06;
-            if (!sectorMayRead || acc.Take(3).Any(v => v is not 2 and not 4)) throw new NfcException("TAG_UNSUPPORTED");
+            var sectorMayRead = conditions[3] is 0x03 or 0x06;
+            if (!sectorMayRead || conditions.Take(3).Any(v => v is not 2 and not 4)) throw new NfcException("TAG_UNSUPPORTED");
             var directory = Enumerable.Range(first, blocks).SelectMany(Read).ToArray();
             if (MadCrc(directory[1..]) != directory[0] || (directory[1] & 0xC0) != 0 || (directory[1] & 0x3F) is > 39 or 16 || (fourK is false && directory[1] > 15)) throw new NfcException("TAG_UNSUPPORTED");
             metadata.AddRange(trailer.AsSpan(6, 4).ToArray().Concat(directory));
             // Entry i sits in bytes 2+2i and 3+2i and maps to startSector+i, so the first
             // directory covers sectors 1-15 and the 4K one covers sectors 17-39.
-            for (var block = 0; block < count; block++)
-                if (directory[2 + 2 * block] is 3 && directory[3 + 2 * block] is 0xE1) sectors.Add(startSector + block);
+            for (var entry = 0; entry < count; entry++)
+                if (directory[2 + 2 * entry] is 3 && directory[3 + 2 * entry] is 0xE1) sectors.Add(startSector + entry);
         }
 
         Directory(0, 1, 2, 1, 15);
@@ -95,17 +94,17 @@ internal static class ClassicTag
             var first = FirstBlock(sector);
             var blocks = sector < 32 ? 3 : 15;
             var trailer = Read(first + blocks);
-            var acc = Access(trailer);
+            var conditions = Access(trailer);
             // Byte 9 must have high nibble 4 and bits 2-3 clear. Low bits of 3 mean protected and
             // any other nonzero value is unsupported, as is a trailer condition other than 3 or 6.
             if ((trailer[9] & 0xF0) != 0x40) throw new NfcException("TAG_UNSUPPORTED");
             if ((trailer[9] & 0x0C) != 0) throw new NfcException("TAG_AUTH_REQUIRED");
             if ((trailer[9] & 3) == 3) throw new NfcException("TAG_PROTECTED");
-            var read = (trailer[9] & 3) != 0 || acc[3] is not (3 or 6);
-            if (read) throw new NfcException("TAG_UNSUPPORTED");
+            var unsupported = (trailer[9] & 3) != 0 || conditions[3] is not (3 or 6);
+            if (unsupported) throw new NfcException("TAG_UNSUPPORTED");
             // Data blocks accept only condition 0: 1, 2, 5 and 7 report TAG_PROTECTED, while 3, 4
             // and 6 report TAG_AUTH_REQUIRED.
-            foreach (var condition in acc.Take(3))
+            foreach (var condition in conditions.Take(3))
             {
                 if (condition is 1 or 2 or 5 or 7) throw new NfcException("TAG_PROTECTED");
                 if (condition != 0) throw new NfcException("TAG_AUTH_REQUIRED");
