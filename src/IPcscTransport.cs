@@ -3,7 +3,7 @@ namespace ZalreVo.Windows;
 internal interface IPcscTransport : IDisposable
 {
     IReadOnlyList<ReaderDescriptor> ListReaders();
-    IPcscCard Connect(string readerId);
+    IPcscCard? Connect(string readerId);
 }
 
 internal interface IPcscCard : IDisposable

@@ -54,8 +54,8 @@ internal static class OverwriteConsent
 			var body = Convert.FromBase64String(parts[0]);
 			if (!CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(parts[1]), HMACSHA256.HashData(Key(secret), body))) throw new FormatException();
 			var consent = JsonSerializer.Deserialize<Consent>(body) ?? throw new FormatException();
-			var expiresIn = now.ToUnixTimeSeconds() - consent.Issued;
-			if (consent.Version != 1 || expiresIn < 0 || expiresIn > 300 || consent.Reader != reader || consent.Identity != Convert.ToHexString(tag.Identity) || consent.Fingerprint != tag.Fingerprint || consent.Payload != Payload(message)) throw new FormatException();
+			var age = now.ToUnixTimeSeconds() - consent.Issued;
+			if (consent.Version != 1 || age < 0 || age > 300 || consent.Reader != reader || consent.Identity != Convert.ToHexString(tag.Identity) || consent.Fingerprint != tag.Fingerprint || consent.Payload != Payload(message)) throw new FormatException();
 		}
 		catch (Exception e) when (e is FormatException or JsonException) { throw new NfcException("TAG_CHANGED"); }
 	}
@@ -66,7 +66,7 @@ internal sealed class PcscTransport : IPcscTransport
 	[StructLayout(LayoutKind.Sequential)] internal struct Io { internal uint Protocol, Length; }
 	internal class Api
 	{
-		internal virtual int EstablishContext(uint scope, nint a, nint b, out nint context) => SCardEstablishContext(scope, a, b, out context);
+		internal virtual int EstablishContext(uint scope, nint reserved1, nint reserved2, out nint context) => SCardEstablishContext(scope, reserved1, reserved2, out context);
 		internal virtual int ReleaseContext(nint context) => SCardReleaseContext(context);
 		internal virtual int ListReaders(nint context, string? groups, char[]? readers, ref uint length) => SCardListReaders(context, groups, readers, ref length);
 		internal virtual int Connect(nint context, string reader, uint share, uint protocols, out nint card, out uint protocol) => SCardConnect(context, reader, share, protocols, out card, out protocol);
@@ -78,7 +78,7 @@ internal sealed class PcscTransport : IPcscTransport
 	}
 	nint context;
 	readonly Api api;
-	[DllImport("winscard.dll")] private static extern int SCardEstablishContext(uint scope, nint a, nint b, out nint context);
+	[DllImport("winscard.dll")] private static extern int SCardEstablishContext(uint scope, nint reserved1, nint reserved2, out nint context);
 	[DllImport("winscard.dll")] private static extern int SCardReleaseContext(nint context);
 	[DllImport("winscard.dll", CharSet = CharSet.Unicode)] private static extern int SCardListReaders(nint context, string? groups, [Out] char[]? readers, ref uint length);
 	[DllImport("winscard.dll", CharSet = CharSet.Unicode)] private static extern int SCardConnect(nint context, string reader, uint share, uint protocols, out nint card, out uint protocol);
@@ -214,7 +214,7 @@ internal sealed class StorageAdapter
 			else if (tag == 0x97) { if (version != null) throw new NfcException("NFC_PROTOCOL_ERROR"); version = value.ToArray(); }
 			else if (tag == 0x96) { if (length != 2 || value.IndexOfAnyExcept(default(byte)) >= 0) throw new NfcException("TAG_UNSUPPORTED"); }
 			else if (tag == 0x92) { if (length != 1 || value[0] != 0) throw new NfcException("TAG_UNSUPPORTED"); }
-			else if (tag != 0x96 && tag != 0x92) throw new NfcException("NFC_PROTOCOL_ERROR");
+			else throw new NfcException("NFC_PROTOCOL_ERROR");
 		}
 		if (!eventSeen || (requireVersion && version is not { Length: 8 })) throw new NfcException("TAG_UNSUPPORTED");
 		return version ?? [];

@@ -22,7 +22,7 @@ static int kind, sector = -1, selected; /* selected: 0 none, 1 application, 2 CC
 
 static const char *readers(void) { const char *names = getenv("ZALREVO_PCSC_READERS"); return names ? names : "ACS ACR122U PICC Interface 0"; }
 
-int32_t SCardEstablishContext(uint32_t scope, void *a, void *b, intptr_t *context) { *context = 1; return 0; }
+int32_t SCardEstablishContext(uint32_t scope, void *reserved1, void *reserved2, intptr_t *context) { *context = 1; return 0; }
 int32_t SCardReleaseContext(intptr_t context) { return 0; }
 int32_t SCardBeginTransaction(intptr_t card) { return file ? 0 : NO_CARD; }
 int32_t SCardEndTransaction(intptr_t card, uint32_t disposition) { return 0; }
