@@ -64,9 +64,9 @@ internal static class PasskeyService
 
     internal static object Perform(JsonElement input, bool register)
     {
-        var o = input.GetProperty("options");
-        if ((register ? Read(o.GetProperty("rp"), "id") : Read(o, "rpId")) != RpId) throw new InvalidOperationException("PASSKEY_UNSUPPORTED");
-        var challenge = Read(o, "challenge"); if (Decode(challenge).Length < 16) throw new InvalidOperationException("PASSKEY_FAILED");
+        var publicKey = input.GetProperty("options");
+        if ((register ? Read(publicKey.GetProperty("rp"), "id") : Read(publicKey, "rpId")) != RpId) throw new InvalidOperationException("PASSKEY_UNSUPPORTED");
+        var challenge = Read(publicKey, "challenge"); if (Decode(challenge).Length < 16) throw new InvalidOperationException("PASSKEY_FAILED");
         var window = new nint(long.Parse(Read(input, "windowHandle")));
         using var memory = new Memory();
         var json = JsonSerializer.SerializeToUtf8Bytes(new { type = register ? "webauthn.create" : "webauthn.get", challenge, origin = "https://zalrevo.app", crossOrigin = false });
@@ -81,19 +81,19 @@ internal static class PasskeyService
         {
             if (register)
             {
-                var user = o.GetProperty("user"); var id = Decode(Read(user, "id"));
+                var user = publicKey.GetProperty("user"); var id = Decode(Read(user, "id"));
                 if (id.Length is < 1 or > 64) throw new InvalidOperationException("PASSKEY_FAILED");
-                var user4 = new User { Version = 1, Length = (uint)id.Length, Id = memory.Bytes(id), Name = memory.Text(Read(user, "name")), DisplayName = memory.Text(Read(user, "displayName")) };
+                var userEntity = new User { Version = 1, Length = (uint)id.Length, Id = memory.Bytes(id), Name = memory.Text(Read(user, "name")), DisplayName = memory.Text(Read(user, "displayName")) };
                 var rp = new Rp { Version = 1, Id = memory.Text(RpId), Name = memory.Text("ZalreVo") };
-                var parameters = o.GetProperty("pubKeyCredParams"); if (parameters.GetArrayLength() > 128) throw new InvalidOperationException("PASSKEY_FAILED");
+                var parameters = publicKey.GetProperty("pubKeyCredParams"); if (parameters.GetArrayLength() > 128) throw new InvalidOperationException("PASSKEY_FAILED");
                 var algorithms = memory.Array(parameters.EnumerateArray().Where(item => Read(item, "type") == "public-key").Select(item => new Algorithm { Version = 1, Type = memory.Text("public-key"), Value = item.GetProperty("alg").GetInt32() }).ToArray());
-                var makeOptions = new MakeOptions { Version = 2, Timeout = 120000, Credentials = Credentials(memory, o, "excludeCredentials"), Resident = 1, Verification = 1, Attestation = 1, Cancellation = cancel };
-                Check(WebAuthNAuthenticatorMakeCredential(window, ref rp, ref user4, ref algorithms, ref client, ref makeOptions, out result));
+                var makeOptions = new MakeOptions { Version = 2, Timeout = 120000, Credentials = Credentials(memory, publicKey, "excludeCredentials"), Resident = 1, Verification = 1, Attestation = 1, Cancellation = cancel };
+                Check(WebAuthNAuthenticatorMakeCredential(window, ref rp, ref userEntity, ref algorithms, ref client, ref makeOptions, out result));
                 var attestation = Marshal.PtrToStructure<Attestation>(result);
                 var credentialId = Encode(attestation.Id, attestation.IdLength);
                 return new { id = credentialId, rawId = credentialId, type = "public-key", response = new { clientDataJSON = Encode(json), attestationObject = Encode(attestation.Object, attestation.ObjectLength) }, clientExtensionResults = new { } };
             }
-            var getOptions = new GetOptions { Version = 3, Timeout = 120000, Credentials = Credentials(memory, o, "allowCredentials"), Verification = 1, Cancellation = cancel };
+            var getOptions = new GetOptions { Version = 3, Timeout = 120000, Credentials = Credentials(memory, publicKey, "allowCredentials"), Verification = 1, Cancellation = cancel };
             Check(WebAuthNAuthenticatorGetAssertion(window, RpId, ref client, ref getOptions, out result));
             var assertion = Marshal.PtrToStructure<Assertion>(result);
             var assertionId = Encode(assertion.Credential.Id, assertion.Credential.Length);
