@@ -126,7 +126,7 @@ sealed class WidgetFactory : IClassFactory
     public int LockServer(bool locked) => 0;
 }
 
-[ComVisible(true), Guid("76DF8527-767B-4A84-BEA4-AD8BC44B80FC")]
+[ComVisible(true), Guid(WidgetServer.ClassId)]
 sealed class WidgetProvider : IWidgetProvider
 {
     internal static readonly System.Threading.ManualResetEvent Finished = new(false);
